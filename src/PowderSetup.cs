@@ -10,15 +10,16 @@ using System.Security.Cryptography;
 using System.Threading;
 using System.Threading.Tasks;
 using System.Windows.Forms;
+using Microsoft.VisualBasic;
 
 static class PowderSetup {
-    const string ZipHash = "2f6cb78a69cc9b48bf1295c36505d4ed8b9f58d92ef8f9e3dbfae5acedb0364a";
-    const string ExeHash = "ffb8f753b5c740c6ad04593f422a8445602a6848f47fbc51b8715a71e591b257";
-    const string PckHash = "d2177143f9c0c52f6c59c84e8b82a1efc20bb6587c03503f8a8d8dba92172286";
-    const long DownloadSize = 1901985364L;
-    const long RequiredSpace = 6755332522L;
-    const string DownloadUrl = "https://downloads.example/downloads/POWDER-Windows-Online.zip";
-    const string PortalUrl = "https://portal.example";
+    const string ZipHash = ReleaseInfo.ArchiveSha256;
+    const string ExeHash = ReleaseInfo.ExeSha256;
+    const string PckHash = ReleaseInfo.PackSha256;
+    const long DownloadSize = ReleaseInfo.ArchiveBytes;
+    const long RequiredSpace = ReleaseInfo.ArchiveBytes + ReleaseInfo.ExtractedBytes;
+    const string DownloadUrl = ReleaseInfo.ArchiveUrl;
+    const string PortalUrl = ReleaseInfo.PortalUrl;
     [STAThread] static int Main(string[] args) {
         ServicePointManager.SecurityProtocol = SecurityProtocolType.Tls12;
         // Unattended mode writes a marker file with the archive hash on success or the exception
@@ -118,7 +119,7 @@ static class PowderSetup {
     /// The shortcut is created through the WScript.Shell COM object and overwrites any existing
     /// shortcut of the same name.
     /// </summary>
-    static void MakeShortcut(string folder) { dynamic shell = Activator.CreateInstance(Type.GetTypeFromProgID("WScript.Shell")); string programs = Environment.GetFolderPath(Environment.SpecialFolder.Programs); dynamic link = shell.CreateShortcut(Path.Combine(programs, "Powder Reburn.lnk")); link.TargetPath = Path.Combine(folder, "POWDER.exe"); link.Arguments = "-- --portal=" + PortalUrl; link.WorkingDirectory = folder; link.Save(); }
+    static void MakeShortcut(string folder) { dynamic shell = Interaction.CreateObject("WScript.Shell"); string programs = Environment.GetFolderPath(Environment.SpecialFolder.Programs); dynamic link = shell.CreateShortcut(Path.Combine(programs, "Powder Reburn.lnk")); link.TargetPath = Path.Combine(folder, "POWDER.exe"); link.Arguments = "-- --portal=" + PortalUrl; link.WorkingDirectory = folder; link.Save(); }
     /// <summary>
     /// The game is started with the same portal argument as the shortcut, from its own folder as
     /// the working directory.
