@@ -28,11 +28,14 @@ public class InstallerTests : IDisposable {
             var installer = Start(folder, "");
             PressEnter();
             var game = Path.Combine(folder, "Programs", "Powder Reburn", "Jogo-" + Hash.Substring(0, 12));
-            WaitForText(Path.Combine(folder, "Powder Reburn.lnk"));
-            Assert.Equal(new[] { Path.Combine(game, "POWDER.exe"), Arguments, game }, File.ReadAllLines(Path.Combine(folder, "Powder Reburn.lnk")));
+            var shortcut = Path.Combine(folder, "Powder Reburn.lnk");
+            Until(() => HasText(shortcut));
+            Assert.Equal(new[] { Path.Combine(game, "POWDER.exe"), Arguments, game }, File.ReadAllLines(shortcut));
             PressEnter();
             Assert.True(installer.WaitForExit(60000)); Assert.Equal(0, installer.ExitCode);
-            Assert.Equal(Arguments, WaitForText(Path.Combine(game, "launched.txt")));
+            var launched = Path.Combine(game, "launched.txt");
+            Until(() => HasText(launched));
+            Assert.Equal(Arguments, File.ReadAllText(launched));
         }
     }
 
@@ -45,7 +48,7 @@ public class InstallerTests : IDisposable {
             try {
                 PressEnter();
                 var root = Path.Combine(folder, "Programs", "Powder Reburn");
-                for (var i = 0; !(Directory.Exists(root) && Directory.GetDirectories(root, "setup-*").Any()); i++) { Assert.True(i < 600); Thread.Sleep(100); }
+                Until(() => Directory.Exists(root) && Directory.GetDirectories(root, "setup-*").Any());
                 Tool("wmctrl", "-F -c \"Powder Reburn\"");
                 Assert.True(installer.WaitForExit(60000)); Assert.Equal(0, installer.ExitCode);
                 Assert.Empty(Directory.GetDirectories(root, "setup-*")); Assert.Empty(Directory.GetDirectories(root, "Jogo-*"));
@@ -100,10 +103,10 @@ public class InstallerTests : IDisposable {
         using (var tool = Process.Start(new ProcessStartInfo(name, arguments) { UseShellExecute = false })) { Assert.True(tool.WaitForExit(60000)); Assert.Equal(0, tool.ExitCode); }
     }
 
-    static string WaitForText(string path) {
-        for (var i = 0; !File.Exists(path) || new FileInfo(path).Length == 0; i++) { Assert.True(i < 600, path); Thread.Sleep(100); }
-        return File.ReadAllText(path);
-    }
+    static bool HasText(string path) { return File.Exists(path) && new FileInfo(path).Length > 0; }
+
+    /// <summary>Waits up to a minute for what another process does.</summary>
+    static void Until(Func<bool> done) { for (var i = 0; !done(); i++) { Assert.True(i < 600); Thread.Sleep(100); } }
 
     public void Dispose() {
         foreach (var installer in started) if (!installer.HasExited) installer.Kill();
