@@ -1,9 +1,3 @@
-using System.IO.Compression;
-using System.Net.Http;
-using System.Security.Cryptography;
-using System.Windows.Forms;
-using Microsoft.Win32;
-
 internal static class ReleaseInfo {
     public const string ArchiveUrl = "https://downloads.example/downloads/client-windows-online.zip";
     public const string PortalUrl = "https://portal.example";
