@@ -8,8 +8,7 @@ internal static class ReleaseInfo {
     public const string ExeSha256 = "ffb8f753b5c740c6ad04593f422a8445602a6848f47fbc51b8715a71e591b257";
     public const string PackSha256 = "d2177143f9c0c52f6c59c84e8b82a1efc20bb6587c03503f8a8d8dba92172286";
     /// <summary>
-    /// Exact byte count of the archive; a positive long, since the value exceeds int.MaxValue
-    /// (about 1.9 GB).
+    /// Exact byte count of the archive; a positive long, about 1.9 GB.
     /// </summary>
     public const long ArchiveBytes = 1901985364L;
     /// <summary>
